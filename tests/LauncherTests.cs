@@ -21,9 +21,10 @@ public class LauncherTests : IDisposable
 
     public LauncherTests()
     {
+        // The start command may have laid a server.js beside the built exe: the stand-in wins.
         foreach (string file in Directory.GetFiles(Setting("Launcher")))
             File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
-        File.Copy(Path.Combine(Setting("Stubs"), "server.js"), Path.Combine(app, "server.js"));
+        File.Copy(Path.Combine(Setting("Stubs"), "server.js"), Path.Combine(app, "server.js"), true);
         Directory.CreateDirectory(Path.Combine(app, "runtime"));
         File.Copy(Path.Combine(Setting("Stubs"), "runtime", "node.exe"), Path.Combine(app, "runtime", "node.exe"));
     }
