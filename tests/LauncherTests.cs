@@ -21,9 +21,9 @@ public class LauncherTests : IDisposable
 
     public LauncherTests()
     {
-        // The start command may have laid a server.js beside the built exe: the stand-in wins.
         foreach (string file in Directory.GetFiles(Setting("Launcher")))
             File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
+        // The start command may have laid a server.js beside the built exe: the stand-in wins.
         File.Copy(Path.Combine(Setting("Stubs"), "server.js"), Path.Combine(app, "server.js"), true);
         Directory.CreateDirectory(Path.Combine(app, "runtime"));
         File.Copy(Path.Combine(Setting("Stubs"), "runtime", "node.exe"), Path.Combine(app, "runtime", "node.exe"));
@@ -36,7 +36,8 @@ public class LauncherTests : IDisposable
     }
 
     // Returns what the launcher and the server stand-in, which inherits its stdout, wrote there;
-    // neither may write to stderr. Any error dialog is answered with Return; whether one opened must match expectDialog.
+    // neither may write to stderr. Any error dialog is answered with Return; whether one opened
+    // must match expectDialog.
     string Run(string[] args, string? cwd = null, bool expectDialog = false)
     {
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = cwd ?? home, RedirectStandardOutput = true, RedirectStandardError = true };
