@@ -239,15 +239,15 @@ namespace YouTubeAutomationPro
                 
                 // The icon is copied only once per versioned name into a per-user folder, and if
                 // no copy exists the executable's own icon is used instead.
-                string sourceIco = Path.Combine(icoDir, "youtube_icon_v2.9.48.ico");
+                string shortcutIco = Path.Combine(icoDir, "youtube_icon_v2.9.48.ico");
                 string srcIco = Path.Combine(appDir, "icon.ico");
-                if (File.Exists(srcIco) && !File.Exists(sourceIco))
+                if (File.Exists(srcIco) && !File.Exists(shortcutIco))
                 {
-                    File.Copy(srcIco, sourceIco, true);
+                    File.Copy(srcIco, shortcutIco, true);
                 }
                 
-                if (!File.Exists(sourceIco))
-                    sourceIco = exePath;
+                if (!File.Exists(shortcutIco))
+                    shortcutIco = exePath;
 
                 string desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string shortcutPath = Path.Combine(desktopFolder, "YouTube Automation Pro.lnk");
@@ -278,7 +278,7 @@ namespace YouTubeAutomationPro
                     shortcut.TargetPath = exePath;
                     shortcut.WorkingDirectory = appDir;
                     // The ",0" suffix selects the first icon in the file.
-                    shortcut.IconLocation = sourceIco + ",0";
+                    shortcut.IconLocation = shortcutIco + ",0";
                     shortcut.Description = "YouTube Automation Pro - mivatix.vn";
                     shortcut.Save();
 
